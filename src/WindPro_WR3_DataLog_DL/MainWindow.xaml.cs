@@ -76,6 +76,7 @@ namespace WindPro_WR3_DataLog_DL
         private static int MaxExcelRowSize = 500000;
         private static NPOI.SS.UserModel.IWorkbook Excel_Iworkbook;
         private NPOI.SS.UserModel.ISheet InfoSheet;
+        private NPOI.SS.UserModel.IRow SheetRow;
         private static DataSection mDataSection = new DataSection();
         private static LogDataPacket mLogDataPacket = new LogDataPacket();
         private Dictionary<int, DataSection> mDataSectionList = new Dictionary<int, DataSection>();

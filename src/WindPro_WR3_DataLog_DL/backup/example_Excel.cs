@@ -25,6 +25,7 @@ namespace WindPro_WR3_DataLog_DL.backup
         /// </summary>
         static IWorkbook Iworkbook;
         ISheet InfoSheetHSS;
+        IRow SheetRowHSS;
 
         /// <summary>
         /// Writes a fixed sample sheet as .xlsx, then empties the workbooks through SheetClear.
