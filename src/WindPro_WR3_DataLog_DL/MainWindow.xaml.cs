@@ -132,6 +132,7 @@ namespace WindPro_WR3_DataLog_DL
 
         public MainWindow()
         {
+            InitializeComponent();
             // The maximum height is allowed 10 px past the work area so a maximized borderless
             // window can cover the taskbar edge.
             this.MaxHeight = SystemParameters.WorkArea.Height + 10;
@@ -172,9 +173,6 @@ namespace WindPro_WR3_DataLog_DL
             cusNumFormatInfo.NumberDecimalSeparator = dec;
             cusNumFormatInfo.CurrencyDecimalSeparator = dec;
 
-            // The sizes are set before InitializeComponent. XAML attributes such as Height are
-            // applied during that call.
-            InitializeComponent();
             mTimer.Elapsed += new ElapsedEventHandler(OnOneSecTimeEvent);
             mDetectCmdTimer.Elapsed += new ElapsedEventHandler(OnDetectCmdTimeEvent);
         }
@@ -235,11 +233,10 @@ namespace WindPro_WR3_DataLog_DL
             foreach (string com in ports)
             {
                 System.Console.WriteLine(com);
-                // Listing stops at the first name that does not start with COM, so later names are
-                // skipped.
+                // A name that does not start with COM is skipped.
                 if (!(com.ToUpper().StartsWith("COM")))
                 {
-                    break;
+                    continue;
                 }
                 MenuItem mi = new MenuItem { Width = 205 , Height = 40};
                 mi.Click += new RoutedEventHandler(ComPortMenu_Onclick);
@@ -398,9 +395,8 @@ namespace WindPro_WR3_DataLog_DL
                 }
                 else if (WindProbuffer.Count == ctn)
                 {
-                    // The frame is dropped only when neither of the last two bytes matches the CR
-                    // LF terminator. If just one of them matches, the frame is still processed.
-                    if (WindProbuffer[ctn - 2] != 0x0d && WindProbuffer[ctn - 1] != 0x0a)
+                    // The frame is dropped unless its last two bytes are the CR LF terminator.
+                    if (WindProbuffer[ctn - 2] != 0x0d || WindProbuffer[ctn - 1] != 0x0a)
                     {
                         WindProbuffer.Clear();
                         return;
