@@ -431,7 +431,6 @@ namespace WindPro_WR3_DataLog_DL
                             // The reply arrived, so the 3 s detect timeout is stopped before it
                             // can show its error.
                             mDetectCmdTimer.Stop();
-                            mDetectCmdTimer.BeginInit();
                             if (buffer[8] == 0)
                             {
                                 // The section count arrives least-significant byte first in bytes
