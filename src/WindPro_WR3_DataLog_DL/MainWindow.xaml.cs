@@ -695,7 +695,7 @@ namespace WindPro_WR3_DataLog_DL
                                         // The correction date is the top 28 bits of bytes 24..27.
                                         // Its hour and minute fields are 6 bits wide, unlike the
                                         // 5-bit fields in the serial word.
-                                        string tmpBinary = Convert.ToString(((buffer[24 + m] << 24 | buffer[25 + m] << 16 | buffer[26 + m] << 8 | buffer[27 + m]) >> 4), 2).PadLeft(32, '0');
+                                        string tmpBinary = Convert.ToString(((buffer[24 + m] << 24 | buffer[25 + m] << 16 | buffer[26 + m] << 8 | buffer[27 + m]) >> 4), 2).PadLeft(32, '0').Substring(4);
                                         // 268435455 is 2^28 - 1, i.e. all 28 bits set, which marks
                                         // no correction date.
                                         if (BinaryToInt64(tmpBinary) == 268435455)
