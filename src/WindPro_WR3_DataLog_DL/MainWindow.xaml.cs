@@ -914,6 +914,7 @@ namespace WindPro_WR3_DataLog_DL
                                 if (mLogDataPacketList.Count >= MaxExcelRowSize)
                                 {
                                     mDL_List.DataList = mLogDataPacketList;
+                                    mDL_List.DL_DataSection = mDataSection;
                                     mDownloadDataList.Add(mDownloadDataList.Count, mDL_List);
                                     // The part number is the ceiling of (record index + 1) / row
                                     // limit. For example, with a limit of 500000, record index
@@ -1188,6 +1189,8 @@ namespace WindPro_WR3_DataLog_DL
             LogTime = LogTime.Replace(" ", "");
             LogTime = LogTime.Substring(2, LogTime.Length - 2);
 
+            // Row times below count earlier parts from the unshifted part number.
+            int ExportPart = ExportTimes;
             // When a log exceeds the row limit, the part number is shifted up by one so that the
             // suffix below starts at "-1".
             if (mDownloadDataList[0].DL_DataSection.DataSize > MaxExcelRowSize)
@@ -1366,7 +1369,7 @@ namespace WindPro_WR3_DataLog_DL
                     int MaxExcelSize = MaxExcelRowSize;
                     // Row time is start + i * interval, plus the time covered by earlier parts.
                     // For example, with a 10 s interval, row 5 of part 1 is 50 s after the start.
-                    DateTime CurrentTime = DateTime.Parse(mDownloadDataList[0].DL_DataSection.StartTime).AddSeconds(i * mDownloadDataList[0].DL_DataSection.LogInterval + mDownloadDataList[0].DL_DataSection.LogInterval * ((ExportTimes - 1) * MaxExcelRowSize));
+                    DateTime CurrentTime = DateTime.Parse(mDownloadDataList[0].DL_DataSection.StartTime).AddSeconds(i * mDownloadDataList[0].DL_DataSection.LogInterval + mDownloadDataList[0].DL_DataSection.LogInterval * ((ExportPart - 1) * MaxExcelRowSize));
                     // Date is written day-first here but year-first in the header's start time.
                     Title = CurrentTime.ToString("dd/MM/yyyy HH:mm:ss") + ",";
                     Title += CurrentTime.ToString("HH:mm:ss") + ",";
