@@ -15,6 +15,7 @@ namespace WindPro_WR3_DataLog_DL.Tests
         public void ShowExcelExtensionAnswersThePressedButton(string pressed)
         {
             string caption = null;
+            bool inside = false;
             Timer timer = new Timer { Interval = 100 };
             timer.Tick += (s, e) =>
             {
@@ -25,7 +26,9 @@ namespace WindPro_WR3_DataLog_DL.Tests
                 }
                 timer.Stop();
                 caption = box.Text;
-                FindButton(box, pressed).PerformClick();
+                Button button = FindButton(box, pressed);
+                inside = box.ClientRectangle.Contains(box.RectangleToClient(button.RectangleToScreen(button.ClientRectangle)));
+                button.PerformClick();
             };
             timer.Start();
 
@@ -34,6 +37,7 @@ namespace WindPro_WR3_DataLog_DL.Tests
             timer.Dispose();
             Assert.Equal(pressed, res.ToString());
             Assert.Equal("Export", caption);
+            Assert.True(inside, pressed + " lies outside the box");
         }
 
         private static Button FindButton(Control parent, string text)

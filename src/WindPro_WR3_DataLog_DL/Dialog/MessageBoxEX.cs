@@ -35,9 +35,9 @@ namespace WindPro_WR3_DataLog_DL.Dialog
                 box.AutoSize = true;
                 box.AutoSizeMode = AutoSizeMode.GrowAndShrink;
 
-                FlowLayoutPanel layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, AutoSize = true, Padding = new Padding(10) };
+                FlowLayoutPanel layout = new FlowLayoutPanel { FlowDirection = FlowDirection.TopDown, WrapContents = false, AutoSize = true, Padding = new Padding(10) };
                 layout.Controls.Add(new Label { Text = text, AutoSize = true, MaximumSize = new System.Drawing.Size(400, 0), Margin = new Padding(3, 3, 3, 15) });
-                FlowLayoutPanel buttonPanel = new FlowLayoutPanel { AutoSize = true };
+                FlowLayoutPanel buttonPanel = new FlowLayoutPanel { WrapContents = false, AutoSize = true };
                 DialogResult[] results = ButtonResults[(int)buttons];
                 for (int i = 0; i < results.Length; i++)
                 {
