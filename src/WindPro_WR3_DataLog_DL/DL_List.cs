@@ -83,6 +83,7 @@ namespace WindPro_WR3_DataLog_DL
             Countup = "";
             Weathercock = "";
             SerialNumber = "";
+            CorrectionDate = "";
             RSSI = "";
         }
     }
