@@ -54,5 +54,35 @@ namespace WindPro_WR3_DataLog_DL.Tests
                 File.Delete(path);
             }
         }
+
+        [Fact]
+        public void WritesTheFixedSampleAfterTheXlsxSample()
+        {
+            // WriteExcel_xlsx writes to a fixed Windows path, which Mono treats as a file name in
+            // the current folder.
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            string current = Environment.CurrentDirectory;
+            Directory.CreateDirectory(folder);
+            try
+            {
+                Environment.CurrentDirectory = folder;
+                example_Excel excel = new example_Excel();
+                excel.Write_to_xlsx(Path.Combine(folder, "first.xlsx"));
+                excel.WriteExcel_xlsx();
+
+                ICell speed;
+                using (FileStream stream = File.OpenRead(Directory.GetFiles(folder, "*-B.xlsx").Single()))
+                {
+                    speed = WorkbookFactory.Create(stream).GetSheet("WR3PR_210201093308-B").GetRow(10).GetCell(3);
+                }
+                Assert.Equal(20.1, speed.NumericCellValue);
+                Assert.Equal("General", speed.CellStyle.GetDataFormatString());
+            }
+            finally
+            {
+                Environment.CurrentDirectory = current;
+                Directory.Delete(folder, true);
+            }
+        }
     }
 }

@@ -20,8 +20,8 @@ namespace WindPro_WR3_DataLog_DL.backup
         XSSFRow SheetRowXSS;
 
         /// <summary>
-        /// Set only by Write_to_xlsx or Write_to_xls. WriteExcel and SheetClear dereference it, so
-        /// one of those must run first.
+        /// Set only by Write_to_xlsx or Write_to_xls. WriteExcel dereferences it, so one of those
+        /// must run first.
         /// </summary>
         static IWorkbook Iworkbook;
         ISheet InfoSheetHSS;
@@ -148,6 +148,9 @@ namespace WindPro_WR3_DataLog_DL.backup
                 SheetRowXSS.GetCell(2).CellStyle = fTime;
 
             }
+            // The format lines above reach the default style, because the cells have no style of
+            // their own yet. It goes back to General so the numbers show as numbers.
+            workbookXSS.GetCellStyleAt(0).DataFormat = 0;
             #endregion
             // FileMode.Create overwrites an existing file, so two runs in the same second replace
             // each other's output.
@@ -291,8 +294,8 @@ namespace WindPro_WR3_DataLog_DL.backup
         }
 
         /// <summary>
-        /// Empties both workbooks. The HSSFSheet cast holds only while Iworkbook is an
-        /// HSSFWorkbook, which is the case after Write_to_xls.
+        /// Empties both workbooks. Iworkbook is left alone until Write_to_xlsx or Write_to_xls has
+        /// set it.
         /// </summary>
         private void SheetClear()
         {
@@ -300,9 +303,10 @@ namespace WindPro_WR3_DataLog_DL.backup
             workbookXSS.CreateSheet("WR3PR_210201093308-B");
             InfoSheetXSS = (XSSFSheet)workbookXSS.GetSheet("WR3PR_210201093308-B");
 
+            if (Iworkbook == null) return;
             Iworkbook.RemoveSheetAt(0);
             Iworkbook.CreateSheet("WR3PR_210201093308-B");
-            InfoSheetHSS = (HSSFSheet)Iworkbook.GetSheet("WR3PR_210201093308-B");
+            InfoSheetHSS = (ISheet)Iworkbook.GetSheet("WR3PR_210201093308-B");
         }
 
 
