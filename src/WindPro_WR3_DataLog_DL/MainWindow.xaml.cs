@@ -610,8 +610,8 @@ namespace WindPro_WR3_DataLog_DL
                             mDL_List.DL_DataSection = mDataSection;
 
                             // A header whose time bytes are all 255 formats to this exact text. It
-                            // is treated as an empty slot: it gets no list entry and does not
-                            // advance QueryDLICnt.
+                            // is treated as an empty slot: it gets no list entry, does not advance
+                            // QueryDLICnt and ends the query.
                             if (mDataSection.StartTime != ("20255/255/255 255:255:255"))
                             {
                                 Dispatcher.Invoke(new System.Action(() =>
@@ -633,8 +633,9 @@ namespace WindPro_WR3_DataLog_DL
                                 QueryDLICnt++;
                             }
                             // Headers are requested one at a time, each after the previous reply,
-                            // until QueryDLICnt reaches the device's section count.
-                            if (DL_LSC - QueryDLICnt > 0)
+                            // until QueryDLICnt reaches the device's section count or a slot is
+                            // empty, since asking for the same slot again would never end.
+                            if (DL_LSC - QueryDLICnt > 0 && mDataSection.StartTime != ("20255/255/255 255:255:255"))
                             {
                                 WriteDLCmd(2, QueryDLICnt, 0);
                             }
