@@ -1204,9 +1204,9 @@ namespace WindPro_WR3_DataLog_DL
                 LogTime += ("-" + (ExportTimes - 1));
             }
 
+            FileStream fileStream = null;
             try
             {
-                FileStream fileStream;
                 if (isCH1_2 == 2)
                 {
                     // WindPro files carry the one-based channel, e.g. "_CH2". FileMode.Create
@@ -1425,6 +1425,14 @@ namespace WindPro_WR3_DataLog_DL
             {
                 ShowErrDialog(FindResource("IOExceptionMsg").ToString());
                 return -1;
+            }
+            finally
+            {
+                // A failed export closes the file too, so it is not left locked.
+                if (fileStream != null)
+                {
+                    fileStream.Close();
+                }
             }
             return 0;
         }
@@ -1829,9 +1837,9 @@ namespace WindPro_WR3_DataLog_DL
                         LogTime += ("-" + (ExportTimes - 1));
                     }
 
+                    FileStream fileStream = null;
                     try
                     {
-                        FileStream fileStream;
                         if (isCH1_2 == 2)
                         {
                             fileStream = new FileStream(mFolderBrowserDialog.SelectedPath + "\\" + LogTime + "_CH" + (CH_Num + 1) + "." + ExportExtension, FileMode.Create);
@@ -1853,6 +1861,13 @@ namespace WindPro_WR3_DataLog_DL
                     {
                         ShowErrDialog(FindResource("IOExceptionMsg").ToString());
                         return -1;
+                    }
+                    finally
+                    {
+                        if (fileStream != null)
+                        {
+                            fileStream.Close();
+                        }
                     }
                 }
             }
