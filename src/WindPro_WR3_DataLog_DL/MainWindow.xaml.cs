@@ -1444,8 +1444,8 @@ namespace WindPro_WR3_DataLog_DL
         private int ExportToExcel(int ExportTimes)
         {
             // CSV and TXT share the text writer, and only the extension differs. The workbook path
-            // below handles xlsx and xls.
-            if (ExportExtension == "csv" || ExportExtension == "txt")
+            // below handles xlsx and xls, and reports an empty download for every format.
+            if ((ExportExtension == "csv" || ExportExtension == "txt") && mDownloadDataList.Count > 0)
             {
                 if (mDownloadDataList[0].DataList.Count <= 0)
                 {
@@ -2424,7 +2424,7 @@ namespace WindPro_WR3_DataLog_DL
 
         private void UpdateBT_Click(object sender, RoutedEventArgs e)
         {
-            if (_serialPort.IsOpen)
+            if (_serialPort != null && _serialPort.IsOpen)
             {
                 mUartFunc = UartFunc.FWUpd;
                 DL_Progress.Value = 0; //第二次更新時進度歸0.
