@@ -1985,15 +1985,14 @@ namespace WindPro_WR3_DataLog_DL
                             mUartFunc = UartFunc.DataDL;
                             isthislogfail = false;
                             mTimer.Start();
-                            // PacketCount is computed after the first request is sent. It is ready
-                            // before the reply handler compares it, because replies are handled on
-                            // the serial thread.
-                            WriteDLCmd(3, DLI, 0); //Start Download
+                            // PacketCount is computed before the first request is sent, because
+                            // the reply handler on the serial thread compares against it.
                             PacketCount = (mDataSection.DataSize / 3);
                             if (mDataSection.DataSize % 3 > 0)
                             {
                                 PacketCount++;
                             }
+                            WriteDLCmd(3, DLI, 0); //Start Download
                             DL_Progress.Value = 0;
                             DownloadLayout.Visibility = Visibility.Visible;
                             GrayLayout.Visibility = Visibility.Visible;
