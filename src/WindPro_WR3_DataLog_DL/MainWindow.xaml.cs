@@ -280,11 +280,13 @@ namespace WindPro_WR3_DataLog_DL
                 {
                     System.Console.WriteLine(er.Message);
                     _serialPort.Dispose();
+                    ShowErrDialog(FindResource("SerialPortDisconnect").ToString());
                 }
                 catch (System.UnauthorizedAccessException er)
                 {
                     System.Console.WriteLine(er.Message);
                     _serialPort.Dispose();
+                    ShowErrDialog(FindResource("SerialPortDisconnect").ToString());
                 }
                 SerialPortMenu.Tag = _serialPort.PortName.ToUpper();
             }
