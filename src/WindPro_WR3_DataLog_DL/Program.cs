@@ -33,7 +33,7 @@ namespace WindPro_WR3_DataLog_DL
 
             //注意！這裡動態對應的 dll 檔名，都要取得先 : 項目【屬性】【資源】，新增檔案，加入 dll，再指定為【內嵌資源】
             //並且，注意這裡的對應命名
-            if (!name.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture))
+            if (name.CultureInfo != null && !name.CultureInfo.Equals(System.Globalization.CultureInfo.InvariantCulture))
             {
                 // Satellite assemblies are looked up under a culture folder, e.g.
                 // "ja-JP\Foo.resources.dll".
