@@ -69,9 +69,7 @@ namespace WindPro_WR3_DataLog_DL
         public const int FILE_SHARE_READ = 0x1;
         public const int FILE_SHARE_WRITE = 0x2;
         public const int IOCTL_STORAGE_EJECT_MEDIA = 0x2D4808;
-        private static readonly string Str_DateTime1970 = "1970/01/01 00:00:00";
         private static readonly string Format_Str_yyMMddHHmmss = "yyMMddHHmmss";
-        private static readonly string Format_yyMMddHHmmss = "yyyy/MM/dd HH:mm:ss";
         private static int CurrentDataSize = 0;
         private static int MaxExcelRowSize = 500000;
         private static NPOI.SS.UserModel.IWorkbook Excel_Iworkbook;
@@ -259,17 +257,14 @@ namespace WindPro_WR3_DataLog_DL
             {
                 _serialPort.Dispose();
             }
-            IEqualityComparer<String> comparer = System.StringComparer.OrdinalIgnoreCase;
             _serialPort = new SerialPort(mItem.Header.ToString());
             if (_serialPort.PortName.ToLower().StartsWith("com"))
             {
-                _serialPort.PortName = _serialPort.PortName;
                 // The logger link runs at 115200 baud, 8 data bits, no parity and one stop bit.
                 _serialPort.BaudRate = 115200;
                 _serialPort.Parity = Parity.None;
                 _serialPort.DataBits = 8;
                 _serialPort.StopBits = StopBits.One;
-                _serialPort.Handshake = _serialPort.Handshake;
                 _serialPort.DataReceived += new SerialDataReceivedEventHandler(OnDataReceived);
 
                 try
@@ -406,8 +401,7 @@ namespace WindPro_WR3_DataLog_DL
                     // A complete frame resets the resend counter, so every command gets its own
                     // three retries.
                     ReCount = 0;
-                    byte[] tmpc = WindProbuffer.ToArray();
-                    ProcessData(tmpc);
+                    ProcessData(WindProbuffer.ToArray());
                 }
             }
             //========== ver >= 1.0.1 ==========
@@ -1363,13 +1357,8 @@ namespace WindPro_WR3_DataLog_DL
                 FileTitle = Encoding.UTF8.GetBytes(Title);
                 fileStream.Write(FileTitle, 0, FileTitle.Length);
 
-                DateTime dateTime1970 = DateTime.Parse(Str_DateTime1970);
                 for (int i = 0; i < mDownloadDataList[0].DataList.Count; i++)
                 {
-                    TimeSpan TotalTime = DateTime.ParseExact(mDownloadDataList[0].DL_DataSection.StartTime, Format_yyMMddHHmmss, System.Globalization.CultureInfo.InvariantCulture).AddSeconds(i) - dateTime1970;
-                    double TotalDays = TotalTime.TotalSeconds / ((double)24 * 60 * 60);
-                    int Logging_interval = mDownloadDataList[0].DL_DataSection.LogInterval;
-                    int MaxExcelSize = MaxExcelRowSize;
                     // Row time is start + i * interval, plus the time covered by earlier parts.
                     // For example, with a 10 s interval, row 5 of part 1 is 50 s after the start.
                     DateTime CurrentTime = DateTime.Parse(mDownloadDataList[0].DL_DataSection.StartTime).AddSeconds(i * mDownloadDataList[0].DL_DataSection.LogInterval + mDownloadDataList[0].DL_DataSection.LogInterval * ((ExportPart - 1) * MaxExcelRowSize));
@@ -1743,9 +1732,6 @@ namespace WindPro_WR3_DataLog_DL
                             SheetRow.GetCell(5 + WL21APP).SetCellValue("RSSI");
                         }
                     }
-                    var format = Excel_Iworkbook.CreateDataFormat();
-
-                    DateTime dateTime1970 = DateTime.Parse(Str_DateTime1970);
                     // Data starts after the info rows: 11 for the base layout (8 info rows, 2
                     // blank, 1 header), 13 when the two direction rows are present, plus 9 for the
                     // WindPro calibration rows.
@@ -1761,12 +1747,7 @@ namespace WindPro_WR3_DataLog_DL
                     //================set value row cell============
                     for (int i = mrowIndex; i < mDownloadDataList[j].DataList.Count + mrowIndex; i++)
                     {
-                        TimeSpan TotalTime = DateTime.ParseExact(mDownloadDataList[j].DL_DataSection.StartTime, Format_yyMMddHHmmss, System.Globalization.CultureInfo.InvariantCulture).AddSeconds(i) - dateTime1970;
-                        double TotalDays = TotalTime.TotalSeconds / ((double)24 * 60 * 60);
-                        int Logging_interval = mDownloadDataList[j].DL_DataSection.LogInterval;
-                        int MaxExcelSize = MaxExcelRowSize;
                         SheetRow = InfoSheet.GetRow(i);
-                        string CurrentDate = string.Format("{0:" + Format_yyMMddHHmmss + "}", DateTime.Parse(mDownloadDataList[j].DL_DataSection.StartTime).AddSeconds(i - 10));
                         // Row time is the start time plus the data row offset times the interval,
                         // plus the span of earlier parts.
                         DateTime CurrentTime = DateTime.Parse(mDownloadDataList[j].DL_DataSection.StartTime).AddSeconds((i - mrowIndex) * mDownloadDataList[j].DL_DataSection.LogInterval + mDownloadDataList[j].DL_DataSection.LogInterval * ((ExportTimes - 1) * MaxExcelRowSize));
@@ -2316,7 +2297,6 @@ namespace WindPro_WR3_DataLog_DL
 
         private void Main_MenuBar_Click(object sender, RoutedEventArgs e)
         {
-            var mi = sender as MenuItem;
             string refName = (e.Source as MenuItem).Name;
             switch (refName)
             {
