@@ -440,7 +440,7 @@ namespace WindPro_WR3_DataLog_DL
                                 // menus disabled, and 2 enables them. The same value also switches
                                 // the frame length, command layout and calibration paths
                                 // elsewhere.
-                                isCH1_2 = (int)buffer[9];
+                                isCH1_2 = buffer[9];
                                 Dispatcher.Invoke(new System.Action(() =>
                                 {
                                     DisconnContainer.Visibility = Visibility.Hidden;
@@ -536,16 +536,16 @@ namespace WindPro_WR3_DataLog_DL
                                 mDataSection.DataSize = Math.Abs(mDataSection.StartAddress - mDataSection.EndAddress);
                                 // Bytes 25..27 index straight into the unit tables. A value past
                                 // the end of a table throws, and the section is lost.
-                                mDataSection.TemperatureUnit = TemperatureUnits[(int)buffer[25]];
-                                mDataSection.SpeedUnit = WindProWindSpeedUnits[(int)buffer[26]];
-                                mDataSection.PressureUnit = WindProPressureUnits[(int)buffer[27]];
-                                mDataSection.WindSpeedChangeVal = (int)buffer[26];
-                                mDataSection.WindPressureChangeVal = (int)buffer[27];
+                                mDataSection.TemperatureUnit = TemperatureUnits[buffer[25]];
+                                mDataSection.SpeedUnit = WindProWindSpeedUnits[buffer[26]];
+                                mDataSection.PressureUnit = WindProPressureUnits[buffer[27]];
+                                mDataSection.WindSpeedChangeVal = buffer[26];
+                                mDataSection.WindPressureChangeVal = buffer[27];
                                 // These instance factors are set here, but record decoding reads
                                 // the table through WindSpeedChangeVal and WindPressureChangeVal
                                 // instead.
-                                WindSpeedUnitschange = WindSpeedUnitsChange[(int)buffer[26]];
-                                PressureUnitschange = PressureUnitsChange[(int)buffer[27]];
+                                WindSpeedUnitschange = WindSpeedUnitsChange[buffer[26]];
+                                PressureUnitschange = PressureUnitsChange[buffer[27]];
                                 // The velocity offset is stored low byte first (byte 30 high, byte
                                 // 29 low). A value of 15 means no correction; see the offset step
                                 // in record decoding.
@@ -582,12 +582,12 @@ namespace WindPro_WR3_DataLog_DL
                                 mDataSection.StartAddress = Convert.ToInt32(string.Format("{0:X2}{1:X2}{2:X2}{3:X2}", buffer[10], buffer[11], buffer[12], buffer[13]), 16);
                                 // The interval code indexes Intervals. Code 7 maps to 0 seconds,
                                 // which puts every exported row at the start time.
-                                mDataSection.LogInterval = Intervals[(int)buffer[14]];
-                                mDataSection.SpeedUnit = WindSpeedUnits[(int)buffer[15]];
-                                mDataSection.TemperatureUnit = TemperatureUnits[(int)buffer[16]];
-                                mDataSection.PressureUnit = PressureUnits[(int)buffer[17]];
-                                mDataSection.WindSpeedChangeVal = (int)buffer[15];
-                                mDataSection.WindPressureChangeVal = (int)buffer[17];
+                                mDataSection.LogInterval = Intervals[buffer[14]];
+                                mDataSection.SpeedUnit = WindSpeedUnits[buffer[15]];
+                                mDataSection.TemperatureUnit = TemperatureUnits[buffer[16]];
+                                mDataSection.PressureUnit = PressureUnits[buffer[17]];
+                                mDataSection.WindSpeedChangeVal = buffer[15];
+                                mDataSection.WindPressureChangeVal = buffer[17];
                                 // The end condition is kept only as a two-digit text of the raw
                                 // byte.
                                 mDataSection.EndCondition = string.Format("{0:D2}", buffer[18]);
@@ -1062,7 +1062,7 @@ namespace WindPro_WR3_DataLog_DL
             {
                 Converted_Int64 = (Converted_Int64 << 1) + (bstr[i] - '0');
             }
-            return BitConverter.ToInt64(BitConverter.GetBytes(Converted_Int64), 0);
+            return Converted_Int64;
         }
 
         /// <summary>
@@ -2036,7 +2036,7 @@ namespace WindPro_WR3_DataLog_DL
                 {
                     System.Windows.Controls.CheckBox itemCb = new System.Windows.Controls.CheckBox();
                     itemCb.Tag = i;
-                    itemCb.IsChecked = ((System.Windows.Controls.CheckBox)sender).IsChecked.Value;
+                    itemCb.IsChecked = mcb.IsChecked.Value;
                     itemCb.Checked += new RoutedEventHandler(MListBoxItem_Checked);
                     itemCb.Unchecked += new RoutedEventHandler(MListBoxItem_Checked);
                     itemCb.FontSize = 16;
@@ -2098,7 +2098,7 @@ namespace WindPro_WR3_DataLog_DL
         private void Menu_Ex_Click(object sender, RoutedEventArgs e)
         {
             MenuItem mi = (MenuItem)sender;
-            Ex_Menu_Item.Header = ((MenuItem)sender).Header.ToString();
+            Ex_Menu_Item.Header = mi.Header.ToString();
             Ex_Menu_Item.TabIndex = mi.TabIndex;
             switch (Ex_Menu_Item.TabIndex)
             {
@@ -2167,7 +2167,7 @@ namespace WindPro_WR3_DataLog_DL
         private void Menu_WindSpeed_Click(object sender, RoutedEventArgs e)
         {
             MenuItem mi = (MenuItem)sender;
-            WindSpeed_Menu_Item.Header = ((MenuItem)sender).Header.ToString();
+            WindSpeed_Menu_Item.Header = mi.Header.ToString();
             WindSpeed_Menu_Item.TabIndex = mi.TabIndex;
             MenuWindSpeedUnit = WindSpeed_Menu_Item.TabIndex;
         }
@@ -2175,7 +2175,7 @@ namespace WindPro_WR3_DataLog_DL
         private void Menu_AirPressure_Click(object sender, RoutedEventArgs e)
         {
             MenuItem mi = (MenuItem)sender;
-            AirPressure_Menu_Item.Header = ((MenuItem)sender).Header.ToString();
+            AirPressure_Menu_Item.Header = mi.Header.ToString();
             AirPressure_Menu_Item.TabIndex = mi.TabIndex;
             MenuPressureUnit = AirPressure_Menu_Item.TabIndex;
         }
@@ -2183,7 +2183,7 @@ namespace WindPro_WR3_DataLog_DL
         private void Menu_AirTemp_Click(object sender, RoutedEventArgs e)
         {
             MenuItem mi = (MenuItem)sender;
-            AirTemp_Menu_Item.Header = ((MenuItem)sender).Header.ToString();
+            AirTemp_Menu_Item.Header = mi.Header.ToString();
             AirTemp_Menu_Item.TabIndex = mi.TabIndex;
             MenuTempUnit = AirTemp_Menu_Item.TabIndex;
         }
@@ -2191,7 +2191,7 @@ namespace WindPro_WR3_DataLog_DL
         private void Menu_CH_Click(object sender, RoutedEventArgs e)
         {
             MenuItem mi = (MenuItem)sender;
-            CH_Menu_Item.Header = ((MenuItem)sender).Header.ToString();
+            CH_Menu_Item.Header = mi.Header.ToString();
             CH_Menu_Item.TabIndex = mi.TabIndex;
             CH_Num = CH_Menu_Item.TabIndex;
         }

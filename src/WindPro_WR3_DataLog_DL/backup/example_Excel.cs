@@ -184,7 +184,7 @@ namespace WindPro_WR3_DataLog_DL.backup
         {
             #region Create_Sheet
             Iworkbook.CreateSheet("WR3PR_210201093308-B");
-            InfoSheetHSS = (ISheet)Iworkbook.GetSheet("WR3PR_210201093308-B");
+            InfoSheetHSS = Iworkbook.GetSheet("WR3PR_210201093308-B");
 
             ICellStyle flonCellStyle = Iworkbook.CreateCellStyle();      //時間格式，包含日期
             ICellStyle fDate = Iworkbook.CreateCellStyle();         //日期格式
@@ -290,7 +290,7 @@ namespace WindPro_WR3_DataLog_DL.backup
             //  あと処理に備えてSheet 内容削除
             Iworkbook.RemoveSheetAt(0);
             Iworkbook.CreateSheet("WR3PR_210201093308-B");
-            InfoSheetHSS = (ISheet)Iworkbook.GetSheet("WR3PR_210201093308-B");
+            InfoSheetHSS = Iworkbook.GetSheet("WR3PR_210201093308-B");
         }
 
         /// <summary>
@@ -306,7 +306,7 @@ namespace WindPro_WR3_DataLog_DL.backup
             if (Iworkbook == null) return;
             Iworkbook.RemoveSheetAt(0);
             Iworkbook.CreateSheet("WR3PR_210201093308-B");
-            InfoSheetHSS = (ISheet)Iworkbook.GetSheet("WR3PR_210201093308-B");
+            InfoSheetHSS = Iworkbook.GetSheet("WR3PR_210201093308-B");
         }
 
 
