@@ -171,7 +171,7 @@ namespace WindPro_WR3_DataLog_DL
             cusNumFormatInfo.NumberDecimalSeparator = dec;
             cusNumFormatInfo.CurrencyDecimalSeparator = dec;
 
-            mTimer.Elapsed += new ElapsedEventHandler(OnOneSecTimeEvent);
+            mTimer.Elapsed += new ElapsedEventHandler(OnResendTimeEvent);
             mDetectCmdTimer.Elapsed += new ElapsedEventHandler(OnDetectCmdTimeEvent);
         }
         
@@ -184,7 +184,7 @@ namespace WindPro_WR3_DataLog_DL
         /// Fires every 200 ms. Fifty silent ticks, about 10 s, trigger a resend of the last
         /// command.
         /// </summary>
-        private void OnOneSecTimeEvent(object source, System.Timers.ElapsedEventArgs e)
+        private void OnResendTimeEvent(object source, System.Timers.ElapsedEventArgs e)
         {
 
             //========== ver >= 1.0.1 ==========
@@ -294,7 +294,7 @@ namespace WindPro_WR3_DataLog_DL
             {
                 // Messages reach the hook only through the HwndSource, which exists once the
                 // window is loaded.
-                hWndSource.AddHook(new HwndSourceHook(DeveiceChanged));
+                hWndSource.AddHook(new HwndSourceHook(DeviceChanged));
             }
             DL_Progress.Value = 0;
             ShowComportMenu();
@@ -2146,7 +2146,7 @@ namespace WindPro_WR3_DataLog_DL
                 if (isthislogfail)
                 {
                     isthislogfail = false;
-                    returnDIalog();
+                    ReturnDialog();
                     NextLogCmd();
                 }
                 else
@@ -2230,7 +2230,7 @@ namespace WindPro_WR3_DataLog_DL
                 DL_Title_TB.Visibility = Visibility.Hidden;
             }));
         }
-        private void returnDIalog()
+        private void ReturnDialog()
         {
             Dispatcher.Invoke(new System.Action(() =>
             {
@@ -2319,7 +2319,7 @@ namespace WindPro_WR3_DataLog_DL
         /// Hooked into the window's message loop so that plugging or unplugging a USB serial
         /// adapter refreshes the port menu.
         /// </summary>
-        private IntPtr DeveiceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
+        private IntPtr DeviceChanged(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
         {
             //change this message from windows OS to know if device have been insert 
             if (msg == WM_DEVICECHANGE)
